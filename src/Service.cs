@@ -19,17 +19,19 @@ public sealed class SensorService : ServiceBase {
 	readonly object sync=new object();
 	readonly Dictionary<string,Group> groups=new Dictionary<string,Group>();
 	IntelGtReading gtReading;
+	Thread writer;
 	public SensorService(){ServiceName=ServiceId;CanStop=true;AutoLog=false;}
 	protected override void OnStart(string[] args){
 		Directory.CreateDirectory(DataDir);
 		StartWorker("cpu");StartWorker("board");StartWorker("storage");
 		new Thread(ReadGtLoop){IsBackground=true,Name="MIDARIX Intel GT"}.Start();
-		new Thread(WriteLoop){IsBackground=true,Name="MIDARIX snapshots"}.Start();
+		(writer=new Thread(WriteLoop){IsBackground=true,Name="MIDARIX snapshots"}).Start();
 	}
 	/// <summary>
-	/// Removing the snapshot keeps consumers from reading stale values after the service stops.
+	/// Removing the snapshot keeps consumers from reading stale values after the service stops. The
+	/// writer is joined first, so a write already under way cannot bring the snapshot back.
 	/// </summary>
-	protected override void OnStop(){stopping.Set();try{File.Delete(DataFile);}catch{}}
+	protected override void OnStop(){stopping.Set();if(writer!=null)writer.Join();try{File.Delete(DataFile);}catch{}}
 	static bool AppOpen(){
 		// Each Process handle is released; any failure to enumerate processes counts as the
 		// monitor being closed.
